@@ -42,7 +42,7 @@ namespace Beet
             // actively save application settings quite frequently
             DispatcherTimer dispatcherTimer = new DispatcherTimer();
             dispatcherTimer.Interval = TimeSpan.FromMinutes(3);
-            dispatcherTimer.Tick += (sender, e) => { Settings.Default.Save(); };
+            dispatcherTimer.Tick += (sender, e) => { Properties.Settings.Default.Save(); };
             dispatcherTimer.Start();
         }
 
@@ -85,17 +85,17 @@ namespace Beet
             // After an update restart, the window visibility saved before the restart overrides
             // /StartMinimized. The flags are cleared and saved at once so the next normal start is
             // not treated as a restart.
-            if (Settings.Default.AutoUpdateRestart)
+            if (Properties.Settings.Default.AutoUpdateRestart)
             {
-                startMinimized = !Settings.Default.AutoUpdateWindowVisible;
-                Settings.Default.AutoUpdateRestart = false;
-                Settings.Default.AutoUpdateWindowVisible = false;
-                Settings.Default.Save();
+                startMinimized = !Properties.Settings.Default.AutoUpdateWindowVisible;
+                Properties.Settings.Default.AutoUpdateRestart = false;
+                Properties.Settings.Default.AutoUpdateWindowVisible = false;
+                Properties.Settings.Default.Save();
             }
 
             // This runs before MainWindow exists, so a restart caused by an update happens before
             // any window is shown.
-            if (updateCheck && Settings.Default.AutomaticUpdates)
+            if (updateCheck && Properties.Settings.Default.AutomaticUpdates)
             {
                 Update.UpdateClient updateClient = new Update.UpdateClient();
                 updateClient.PrepareUpdateManager();
@@ -105,14 +105,14 @@ namespace Beet
             }
 
             this.MainWindow = new MainWindow();
-            this.MainWindow.Left = Settings.Default.MainWindowLeft;
-            this.MainWindow.Top = Settings.Default.MainWindowTop;
+            this.MainWindow.Left = Properties.Settings.Default.MainWindowLeft;
+            this.MainWindow.Top = Properties.Settings.Default.MainWindowTop;
 
             // remember position
             this.MainWindow.LocationChanged += (x, eva) =>
             {
-                Settings.Default.MainWindowLeft = this.MainWindow.Left;
-                Settings.Default.MainWindowTop = this.MainWindow.Top;
+                Properties.Settings.Default.MainWindowLeft = this.MainWindow.Left;
+                Properties.Settings.Default.MainWindowTop = this.MainWindow.Top;
             };
 
             // If the icon cannot be set up, startup only logs the error and continues.
@@ -158,11 +158,11 @@ namespace Beet
                     DisplaySystemMessage("SystemMessage.HotspotStarted");
                 } else
                 {
-                    if (!Settings.Default.HotspotAppStartedMessageShown)
+                    if (!Properties.Settings.Default.HotspotAppStartedMessageShown)
                     {
                         DisplaySystemMessage("SystemMessage.HotspotAppStarted");
-                        Settings.Default.HotspotAppStartedMessageShown = true;
-                        Settings.Default.Save();
+                        Properties.Settings.Default.HotspotAppStartedMessageShown = true;
+                        Properties.Settings.Default.Save();
                     }
                 }
             }
@@ -196,7 +196,7 @@ namespace Beet
         {
             Tethering.Dispose();
             TaskbarIcon.Dispose();
-            Settings.Default.Save();
+            Properties.Settings.Default.Save();
             base.OnExit(e);
         }
 
@@ -294,10 +294,10 @@ namespace Beet
             {
                 // Upgrade copies values from the previous version's settings. Clearing the flag
                 // makes later starts skip this step.
-                if (Settings.Default.UpgradeRequired)
+                if (Properties.Settings.Default.UpgradeRequired)
                 {
-                    Settings.Default.Upgrade();
-                    Settings.Default.UpgradeRequired = false;
+                    Properties.Settings.Default.Upgrade();
+                    Properties.Settings.Default.UpgradeRequired = false;
                 }
                 StartApp(args);
             }

@@ -125,7 +125,7 @@ public partial class MainWindow : Window {
                                       });
     }
     // Hide connected devices window
-    if (sharingStatus == StatusLevel.Off && connectedDevices != null) {
+    if (sharingStatus == StatusLevel.None && connectedDevices != null) {
       connectedDevices.Close();
       connectedDevices = null;
     }

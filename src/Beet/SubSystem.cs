@@ -4,7 +4,7 @@ namespace Beet
   {
     public bool On { get; protected set; }
     public SubSystemFailure Failure { get; protected set; }
-    public bool FailureIsFatal { get { return Failure != SubSystemFailure.NoFailure && Failure != SubSystemFailure.Unspecified; } }
+    public bool FailureIsFatal { get { return Failure != SubSystemFailure.None && Failure != SubSystemFailure.Unspecified; } }
 
     public virtual void RefreshState() { }
   }

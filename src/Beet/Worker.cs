@@ -26,7 +26,7 @@ namespace Beet
         /// Queues the work and returns at once; onError is passed along but the shown code never
         /// calls it, so failures are only logged.
         /// </summary>
-        public void Execute(Action<Exception> onError)
+        public void Execute(Action<Exception> onError = null)
         {
             LogActiveThreads();
             ThreadPool.QueueUserWorkItem(_execute, onError);

@@ -45,7 +45,7 @@ internal class UpdateClient {
     UpdateManager manager = UpdateManager.Instance;
     NauXmlFeedReader feedReader = new NauXmlFeedReader();
     feedReader.LoadConditionsAndTasks(
-      Assembly.GetAssembly(typeof(NAppUpdate.Framework.FeedReaders.NauXmlFeedReader)));
+      Assembly.GetExecutingAssembly());
     manager.UpdateFeedReader = feedReader;
     // The current culture's two-letter code is appended, e.g. "?lang=de" for German.
     manager.UpdateSource = new SimpleWebSource(Resources.UpdateSource
@@ -124,9 +124,9 @@ internal class UpdateClient {
     // Settings are written on the UI dispatcher because this also runs from the async update
     // callbacks.
     Application.Current.Dispatcher.Invoke(new Action(() => {
-                                            Settings.Default.AutoUpdateRestart = restart;
-                                            Settings.Default.AutoUpdateWindowVisible = windowVisible;
-                                            Settings.Default.Save();
+                                            Properties.Settings.Default.AutoUpdateRestart = restart;
+                                            Properties.Settings.Default.AutoUpdateWindowVisible = windowVisible;
+                                            Properties.Settings.Default.Save();
                                           }));
   }
 }

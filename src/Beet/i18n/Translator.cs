@@ -140,14 +140,15 @@ namespace Beet.i18n
             {
                 var tsvParser = new CsvHelper.CsvParser(new System.IO.StreamReader(filename));
                 var readerConfig = new CsvHelper.CsvReader(tsvParser);
-                readerConfig.Configuration.Delimiter = '\t';
+                readerConfig.Configuration.Delimiter = "\t";
 
-                // The first Read loads the header row; its fields from index 2 on are language
-                // codes, column 0 is the key.
+                // The header row is read first; its fields from index 2 on are language codes,
+                // column 0 is the key. Each later Read loads one row.
                 readerConfig.Read();
+                readerConfig.ReadHeader();
 
-                var languages = readerConfig.FieldHeaders;
-                do
+                var languages = readerConfig.Context.HeaderRecord;
+                while (readerConfig.Read())
                 {
                     var id = readerConfig.GetField<String>(0);
 
@@ -157,7 +158,7 @@ namespace Beet.i18n
                         // is caught, so a repeated id breaks loading.
                         resources.Add(languages[i] + ":" + id, readerConfig.GetField(i));
                     }
-                } while (readerConfig.Read());
+                }
 
                 readerConfig.Dispose();
 
