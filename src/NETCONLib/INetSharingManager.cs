@@ -10,6 +10,9 @@ namespace NETCONLib
 	[ComImport, TypeIdentifier, CompilerGenerated, Guid("C08956B7-1CD3-11D1-B1C5-00805FC1270E")]
 	public interface INetSharingManager
 	{
+		// Holds the vtable slots of SharingInstalled, EnumPublicConnections and EnumPrivateConnections.
+		void _VtblGap1_3();
+
 		/// <summary>
 		/// Gives the sharing setup of one connection; the connection must come from this manager's
 		/// enumeration.
