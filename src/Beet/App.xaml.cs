@@ -42,7 +42,7 @@ namespace Beet
             // actively save application settings quite frequently
             DispatcherTimer dispatcherTimer = new DispatcherTimer();
             dispatcherTimer.Interval = TimeSpan.FromMinutes(3);
-            dispatcherTimer.Tick += (sender, e) => { Properties.Settings.Default.Save(); };
+            dispatcherTimer.Tick += (sender, e) => { Beet.Properties.Settings.Default.Save(); };
             dispatcherTimer.Start();
         }
 
@@ -85,17 +85,17 @@ namespace Beet
             // After an update restart, the window visibility saved before the restart overrides
             // /StartMinimized. The flags are cleared and saved at once so the next normal start is
             // not treated as a restart.
-            if (Properties.Settings.Default.AutoUpdateRestart)
+            if (Beet.Properties.Settings.Default.AutoUpdateRestart)
             {
-                startMinimized = !Properties.Settings.Default.AutoUpdateWindowVisible;
-                Properties.Settings.Default.AutoUpdateRestart = false;
-                Properties.Settings.Default.AutoUpdateWindowVisible = false;
-                Properties.Settings.Default.Save();
+                startMinimized = !Beet.Properties.Settings.Default.AutoUpdateWindowVisible;
+                Beet.Properties.Settings.Default.AutoUpdateRestart = false;
+                Beet.Properties.Settings.Default.AutoUpdateWindowVisible = false;
+                Beet.Properties.Settings.Default.Save();
             }
 
             // This runs before MainWindow exists, so a restart caused by an update happens before
             // any window is shown.
-            if (updateCheck && Properties.Settings.Default.AutomaticUpdates)
+            if (updateCheck && Beet.Properties.Settings.Default.AutomaticUpdates)
             {
                 Update.UpdateClient updateClient = new Update.UpdateClient();
                 updateClient.PrepareUpdateManager();
@@ -105,14 +105,14 @@ namespace Beet
             }
 
             this.MainWindow = new MainWindow();
-            this.MainWindow.Left = Properties.Settings.Default.MainWindowLeft;
-            this.MainWindow.Top = Properties.Settings.Default.MainWindowTop;
+            this.MainWindow.Left = Beet.Properties.Settings.Default.MainWindowLeft;
+            this.MainWindow.Top = Beet.Properties.Settings.Default.MainWindowTop;
 
             // remember position
             this.MainWindow.LocationChanged += (x, eva) =>
             {
-                Properties.Settings.Default.MainWindowLeft = this.MainWindow.Left;
-                Properties.Settings.Default.MainWindowTop = this.MainWindow.Top;
+                Beet.Properties.Settings.Default.MainWindowLeft = this.MainWindow.Left;
+                Beet.Properties.Settings.Default.MainWindowTop = this.MainWindow.Top;
             };
 
             // If the icon cannot be set up, startup only logs the error and continues.
@@ -158,11 +158,11 @@ namespace Beet
                     DisplaySystemMessage("SystemMessage.HotspotStarted");
                 } else
                 {
-                    if (!Properties.Settings.Default.HotspotAppStartedMessageShown)
+                    if (!Beet.Properties.Settings.Default.HotspotAppStartedMessageShown)
                     {
                         DisplaySystemMessage("SystemMessage.HotspotAppStarted");
-                        Properties.Settings.Default.HotspotAppStartedMessageShown = true;
-                        Properties.Settings.Default.Save();
+                        Beet.Properties.Settings.Default.HotspotAppStartedMessageShown = true;
+                        Beet.Properties.Settings.Default.Save();
                     }
                 }
             }
@@ -196,7 +196,7 @@ namespace Beet
         {
             Tethering.Dispose();
             TaskbarIcon.Dispose();
-            Properties.Settings.Default.Save();
+            Beet.Properties.Settings.Default.Save();
             base.OnExit(e);
         }
 
@@ -294,10 +294,10 @@ namespace Beet
             {
                 // Upgrade copies values from the previous version's settings. Clearing the flag
                 // makes later starts skip this step.
-                if (Properties.Settings.Default.UpgradeRequired)
+                if (Beet.Properties.Settings.Default.UpgradeRequired)
                 {
-                    Properties.Settings.Default.Upgrade();
-                    Properties.Settings.Default.UpgradeRequired = false;
+                    Beet.Properties.Settings.Default.Upgrade();
+                    Beet.Properties.Settings.Default.UpgradeRequired = false;
                 }
                 StartApp(args);
             }

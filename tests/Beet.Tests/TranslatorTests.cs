@@ -66,7 +66,7 @@ namespace Beet.Tests
             {
                 dir = Path.GetDirectoryName(dir);
             }
-            var literal = new Regex("(?:Message\\.Format|new Message|\\.Find|\\.Lookup|DisplaySystemMessage)\\s*\\(\\s*\"([^\"]+\\.[^\"]+)\"");
+            var literal = new Regex("(?:Message\\.Format|new Message|\\.Find|\\.Lookup|DisplaySystemMessage)\\s*\\(\\s*\"([^\"]+\\.[^\"]*[^\".])\"");
             var keys = Directory.GetFiles(Path.Combine(dir, "src"), "*.cs", SearchOption.AllDirectories)
                 .SelectMany(file => literal.Matches(File.ReadAllText(file)).Cast<Match>())
                 .Select(match => match.Groups[1].Value)
