@@ -455,12 +455,15 @@ namespace Beet
                 // Backslashes are doubled before quotes are escaped, so the backslash added in
                 // front of each quote is not doubled again in the WQL string literal.
                 string escapedId = (Id ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-                var searcher =
-                    new ManagementObjectSearcher(new SelectQuery("Win32_NetworkAdapter", "GUID = '" + escapedId + "'"));
-                // Returns the first match, or null when nothing matches or the query fails.
-                foreach (ManagementObject managementObject in searcher.Get())
+                using (var searcher =
+                    new ManagementObjectSearcher(new SelectQuery("Win32_NetworkAdapter", "GUID = '" + escapedId + "'")))
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    return managementObject;
+                    // Returns the first match, or null when nothing matches or the query fails.
+                    foreach (ManagementObject managementObject in results)
+                    {
+                        return managementObject;
+                    }
                 }
             }
             catch (ManagementException exc)

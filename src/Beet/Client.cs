@@ -62,6 +62,8 @@ namespace Beet
                         // Keeps only the first label, so "laptop.local" becomes "laptop".
                         Name = Name.Split('.')[0];
                     }
+                    onPropertyChanged(this, "IpAddress");
+                    onPropertyChanged(this, "Name");
                     // The first matching table entry wins.
                     break;
                 }

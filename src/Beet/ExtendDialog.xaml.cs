@@ -1,5 +1,6 @@
 using Beet.i18n;
 using NLog;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -16,9 +17,11 @@ namespace Beet {
             // Default extension offered to the user, in minutes.
             this.AutoDeactivateMinutes.Text = "15";
             // Keeps the info section in step with tethering state while the dialog is open.
-            this.App.Tethering.PropertyChanged += (sender, e) => {
+            PropertyChangedEventHandler onTetheringChanged = (sender, e) => {
                 this.SyncAutoDeactivateInfo();
             };
+            this.App.Tethering.PropertyChanged += onTetheringChanged;
+            this.Closed += (sender, e) => this.App.Tethering.PropertyChanged -= onTetheringChanged;
         }
 
         private void SyncAutoDeactivateInfo() {

@@ -110,11 +110,14 @@ namespace Beet
                 answer.Ttl = GetInt(bytes, ref offset);
                 answer.Length = GetUShort(bytes, ref offset);
 
-                // Only PTR data is decoded; other record types leave the offset at the start of
-                // their data.
+                // Only PTR data is decoded; the data of other record types is skipped.
                 if (12 == answer.Type) // The type 12 is a Domain Name
                 {
                     answer.DomainName = GetString(bytes, ref offset);
+                }
+                else
+                {
+                    offset += answer.Length;
                 }
 
                 message.Answers.Add(answer);
@@ -286,8 +289,12 @@ namespace Beet
 
             // The socket is created before the timer starts, because the callback reads it.
             CreateSockets(localAddress);
-            // Polls for replies every 3 seconds, starting immediately.
-            timer = new Timer(CheckForNames, null, 0, 3000);
+            // Polls for replies every 3 seconds, starting immediately. The timer holds the resolver
+            // only weakly, so a dropped resolver is finalized, which stops the timer.
+            timer = new Timer(state => {
+                var resolver = (MdnsNameResolver)((WeakReference)state).Target;
+                if (resolver != null) resolver.CheckForNames(null);
+            }, new WeakReference(this), 0, 3000);
             LocalAddress = localAddress;
         }
 
@@ -351,13 +358,13 @@ namespace Beet
             if (null != socket)
             {
                 byte[] bytes;
-                // The socket is non-blocking, so the tick returns at once when nothing is queued.
-                int available = socket.Available;
-                if (available > 0)
+                // The socket is non-blocking, so the tick returns once nothing is queued.
+                int available;
+                while ((available = socket.Available) > 0)
                 {
                     bytes = new byte[available];
                     SocketError error;
-                    // A UDP receive returns one datagram, so each tick handles at most one reply.
+                    // A UDP receive returns one datagram, so each tick loops over the queued replies.
                     int received = socket.Receive(bytes, 0, available, SocketFlags.None, out error);
                     if (SocketError.Success == error)
                     {
@@ -369,7 +376,7 @@ namespace Beet
                         catch (InvalidDataException)
                         {
                             // Malformed messages are ignored
-                            return;
+                            continue;
                         }
 
                         // Answers are paired with queries by index, so the counts must match.

@@ -437,10 +437,10 @@ namespace Beet
 							// The message key is built from the failure name, so each listed
 							// failure needs a matching "Failure.<name>" entry in the translation
 							// table.
-							stateText = i18n.Message.Format("Failure." + failure.ToString(), anySubsystem.ToString());
+							stateText = i18n.Message.Format("Failure." + failure.ToString(), fatalSubsystem.ToString());
 							break;
 						default:
-							stateText = i18n.Message.Format("Service.SubSystemFailure", anySubsystem, anySubsystem.Failure);
+							stateText = i18n.Message.Format("Service.SubSystemFailure", fatalSubsystem, failure);
 							break;
 					}
 				} else {

@@ -23,8 +23,7 @@ namespace Beet
         }
 
         /// <summary>
-        /// Queues the work and returns at once; onError is passed along but the shown code never
-        /// calls it, so failures are only logged.
+        /// Queues the work and returns at once; a failure is logged and handed to onError.
         /// </summary>
         public void Execute(Action<Exception> onError = null)
         {
@@ -45,9 +44,9 @@ namespace Beet
 
         private void _execute(object param)
         {
-            // The check and the assignment below are not atomic, so two runs queued close together
-            // can both pass and run at the same time.
-            if( Executing)
+            // The check and the assignment are one atomic step, so of two runs queued close together
+            // only one passes.
+            if( Interlocked.CompareExchange(ref executingThread, Thread.CurrentThread, null) != null)
             {
                 logger.Debug("'" + name + "' already started");
                 return;
@@ -56,7 +55,6 @@ namespace Beet
             try
             {
                 logger.Debug("'" + name + "' starting");
-                executingThread = Thread.CurrentThread;
                 action();
                 executingThread = null;
                 logger.Debug("'" + name + "' completed");
@@ -72,6 +70,11 @@ namespace Beet
             {
                 executingThread = null;
                 logger.ErrorException("'" + name + "' failed", ex);
+                var onError = param as Action<Exception>;
+                if (onError != null)
+                {
+                    onError(ex);
+                }
             }
         }
 

@@ -1,5 +1,9 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using Beet;
 using Beet.net;
 using WinAPI;
@@ -33,6 +37,8 @@ namespace Beet.Tests
         public void ResolveFindsArpEntryByMacAndTakesFirstLabelOfDnsName()
         {
             var client = new Client(Mac(0x00, 0x1A, 0x2B, 0x3C, 0x4D, 0x0E));
+            var changed = new List<string>();
+            client.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
             var arpTable = new[] {
                 new IpToMacAddress(IPAddress.Parse("10.0.0.9"), new byte[] { 0x00, 0x1A, 0x2B, 0x3C, 0x4D, 0x0F }),
                 new IpToMacAddress(IPAddress.Loopback, new byte[] { 0x00, 0x1A, 0x2B, 0x3C, 0x4D, 0x0E }),
@@ -42,6 +48,14 @@ namespace Beet.Tests
 
             Assert.Equal("127.0.0.1", client.IpAddress);
             Assert.Equal(Dns.GetHostEntry("127.0.0.1").HostName.Split('.').First(), client.Name);
+            Assert.Equal(new[] { "IpAddress", "Name" }, changed);
+        }
+
+        [Fact]
+        public void ArpRowsFollowTheEntryCountAsInTheNativeTable()
+        {
+            Type table = typeof(Arp).GetNestedType("MIB_IPNETTABLE", BindingFlags.NonPublic);
+            Assert.Equal(sizeof(int), Marshal.OffsetOf(table, "table").ToInt32());
         }
 
         [Fact]

@@ -106,14 +106,18 @@ namespace Beet.Update
 
       fi_tempFile.SetValue(this.delegateTask, tempFile);
 
-      // validate digital code signature vs. certificate subject:
+      // validate digital code signature vs. certificate subject, of assemblies and native executables alike:
       bool signatureVerified = true;
-      bool isAssembly = false;
-      try { var x = AssemblyName.GetAssemblyName(tempFile); isAssembly = true; }
-      catch( FileLoadException ) { isAssembly = true; }
-      catch( Exception ) { } // non-.Net file
+      bool isExecutable = false;
+      try { var x = AssemblyName.GetAssemblyName(tempFile); isExecutable = true; }
+      catch( FileLoadException ) { isExecutable = true; }
+      catch( Exception ) // non-.Net file: a native executable or library starts with "MZ"
+      {
+        using (FileStream stream = File.OpenRead(tempFile))
+          isExecutable = stream.ReadByte() == 'M' && stream.ReadByte() == 'Z';
+      }
 
-      if (isAssembly)
+      if (isExecutable)
       {
         signatureVerified = AuthenticodeTools.IsTrusted( tempFile );
         if (signatureVerified)

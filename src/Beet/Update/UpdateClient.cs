@@ -103,7 +103,7 @@ internal class UpdateClient {
         if (!manager.ApplyUpdates()) {
           logger.Error("update installation failed", manager.LatestError);
         }
-        if (UpdateManager.UpdateProcessState.AppliedSuccessfully == manager.State) {
+        if (UpdateManager.UpdateProcessState.AppliedSuccessfully != manager.State) {
           manager.RollbackUpdates();
         }
       }

@@ -139,32 +139,32 @@ namespace Beet.i18n
             try
             {
                 var tsvParser = new CsvHelper.CsvParser(new System.IO.StreamReader(filename));
-                var readerConfig = new CsvHelper.CsvReader(tsvParser);
-                readerConfig.Configuration.Delimiter = "\t";
-
-                // The header row is read first; its fields from index 2 on are language codes,
-                // column 0 is the key. Each later Read loads one row.
-                readerConfig.Read();
-                readerConfig.ReadHeader();
-
-                var languages = readerConfig.Context.HeaderRecord;
-                while (readerConfig.Read())
+                using (var readerConfig = new CsvHelper.CsvReader(tsvParser))
                 {
-                    var id = readerConfig.GetField<String>(0);
+                    readerConfig.Configuration.Delimiter = "\t";
+
+                    // The header row is read first; its fields from index 2 on are language codes,
+                    // column 0 is the key. Each later Read loads one row.
+                    readerConfig.Read();
+                    readerConfig.ReadHeader();
+
+                    var languages = readerConfig.Context.HeaderRecord;
+                    while (readerConfig.Read())
+                    {
+                        var id = readerConfig.GetField<String>(0);
+
+                        for (int i = 2; i < languages.Length; ++i)
+                        {
+                            // Dictionary.Add throws on a duplicate key, and only FileNotFoundException
+                            // is caught, so a repeated id breaks loading.
+                            resources.Add(languages[i] + ":" + id, readerConfig.GetField(i));
+                        }
+                    }
 
                     for (int i = 2; i < languages.Length; ++i)
                     {
-                        // Dictionary.Add throws on a duplicate key, and only FileNotFoundException
-                        // is caught, so a repeated id breaks loading.
-                        resources.Add(languages[i] + ":" + id, readerConfig.GetField(i));
+                        supportedLanguages.Add(languages[i]);
                     }
-                }
-
-                readerConfig.Dispose();
-
-                for (int i = 2; i < languages.Length; ++i)
-                {
-                    supportedLanguages.Add(languages[i]);
                 }
             }
             catch (System.IO.FileNotFoundException e)

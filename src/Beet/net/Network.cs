@@ -90,6 +90,12 @@ namespace Beet.net
 
                 // Obtain IP-to-MAC table from kernel
                 retVal = GetIpNetTable(buffer, ref buffSize, false);
+                // Not NO_ERROR: the table is empty, or it grew since the size query; the next call
+                // reads it anew.
+                if (0 != retVal)
+                {
+                    return new IpToMacAddress[0];
+                }
 
                 MIB_IPNETTABLE st = (MIB_IPNETTABLE)System.Runtime.InteropServices.Marshal.PtrToStructure(buffer, typeof(MIB_IPNETTABLE));
                 List<IpToMacAddress> table = new List<IpToMacAddress>();
@@ -160,7 +166,11 @@ namespace Beet.net
         private struct MIB_IPNETTABLE
         {
             public int dwNumEntries;
-            public IntPtr table;
+            /// <summary>
+            /// Marks where the rows begin: they hold only 4-byte fields, so natively they follow
+            /// dwNumEntries without padding in 32-bit and 64-bit processes alike.
+            /// </summary>
+            public int table;
         }
     }
 }

@@ -142,7 +142,8 @@ namespace Beet.util
         /// <summary>
         /// Keeps a character only if its ASCII code differs by more than 1 from the previous input
         /// character, dropped ones included. So "abcd" and "aaaa" both become one character.
-        /// Encoding.ASCII turns non-ASCII characters into '?' before comparing.
+        /// Encoding.ASCII turns non-ASCII characters into '?' before comparing; a character outside the
+        /// basic plane may become a single '?' for its two chars.
         /// </summary>
         public string RemoveConsecutiveCharacters(string input)
         {
@@ -153,7 +154,7 @@ namespace Beet.util
             chararray = enc.GetBytes(input);
 
 
-            for (int i = 0; i < input.Length; i++)
+            for (int i = 0; i < chararray.Length; i++)
             {
                 if (chararray[i] > (previousByteChar + 1) || chararray[i] < (previousByteChar - 1))
                 {
