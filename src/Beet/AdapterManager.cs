@@ -104,7 +104,7 @@ namespace Beet
         INetConnectionProps props = NetSharingManager.get_NetConnectionProps(connection);
         string guid = props.Guid;
         notFoundGuids.Remove(guid);
-        adapterByGuid.GetOrAdd(guid, (String) => {
+        adapterByGuid.GetOrAdd(guid, (newGuid) => {
           Adapter adapter = new Adapter(this, connection);
           logger.Info("added adapter: " + adapter.Name);
           adapterConfigurationChanged = true;

@@ -139,25 +139,25 @@ namespace Beet.i18n
             try
             {
                 var tsvParser = new CsvHelper.CsvParser(new System.IO.StreamReader(filename));
-                using (var readerConfig = new CsvHelper.CsvReader(tsvParser))
+                using (var csvReader = new CsvHelper.CsvReader(tsvParser))
                 {
-                    readerConfig.Configuration.Delimiter = "\t";
+                    csvReader.Configuration.Delimiter = "\t";
 
                     // The header row is read first; its fields from index 2 on are language codes,
                     // column 0 is the key. Each later Read loads one row.
-                    readerConfig.Read();
-                    readerConfig.ReadHeader();
+                    csvReader.Read();
+                    csvReader.ReadHeader();
 
-                    var languages = readerConfig.Context.HeaderRecord;
-                    while (readerConfig.Read())
+                    var languages = csvReader.Context.HeaderRecord;
+                    while (csvReader.Read())
                     {
-                        var id = readerConfig.GetField<String>(0);
+                        var id = csvReader.GetField<String>(0);
 
                         for (int i = 2; i < languages.Length; ++i)
                         {
                             // Dictionary.Add throws on a duplicate key, and only FileNotFoundException
                             // is caught, so a repeated id breaks loading.
-                            resources.Add(languages[i] + ":" + id, readerConfig.GetField(i));
+                            resources.Add(languages[i] + ":" + id, csvReader.GetField(i));
                         }
                     }
 

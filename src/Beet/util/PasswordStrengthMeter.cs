@@ -97,18 +97,18 @@ namespace Beet.util
             // The base 25 applies only once the unreduced password reaches 8 characters. Every
             // later test uses the reduced string.
             int score = 25;
-            string passwordRemovedNumber = RemoveConsecutiveCharacters(this.previousPassword);
+            string reducedPassword = RemoveConsecutiveCharacters(this.previousPassword);
 
-            var lowerCase = passwordRemovedNumber.ToLower();
-            var upperCase = passwordRemovedNumber.ToUpper();
+            var lowerCase = reducedPassword.ToLower();
+            var upperCase = reducedPassword.ToUpper();
 
             // password length
-            int characterCount = Math.Max(0, passwordRemovedNumber.Length - 8);
+            int characterCount = Math.Max(0, reducedPassword.Length - 8);
             // Each reduced character beyond 8 adds 5. A reduced length of 12 adds 20.
             score = score + (characterCount * 5);
 
 
-            if ((upperCase != passwordRemovedNumber) && (lowerCase != passwordRemovedNumber))
+            if ((upperCase != reducedPassword) && (lowerCase != reducedPassword))
             {
                 score = score + 25;
             }
@@ -116,14 +116,14 @@ namespace Beet.util
 
             char[] numbers = { '1', '2', '3', '4', '5', '6', '7', '8', '9', '0' };
             // Upper and lower forms differ only when at least one cased letter is present.
-            if ((upperCase != lowerCase) && passwordRemovedNumber.IndexOfAny(numbers) >= 0)
+            if ((upperCase != lowerCase) && reducedPassword.IndexOfAny(numbers) >= 0)
             {
                 score = score + 25;
             }
 
             char[] symbols = { ':', '+', '=', '<', '>', '.', '[', '\u0021', '@', '#', '$', '%', '^', '&',
                     '*', '?', '_', '~', '-', '(', ')', ',', ']', '\u0027' };
-            if (passwordRemovedNumber.IndexOfAny(symbols) >= 0)
+            if (reducedPassword.IndexOfAny(symbols) >= 0)
             {
                 score = score + 25;
             }
@@ -148,20 +148,19 @@ namespace Beet.util
         public string RemoveConsecutiveCharacters(string input)
         {
             string output = "";
-            var chararray = new Byte[input.Length];
             byte previousByteChar = 0;
             var enc = System.Text.Encoding.ASCII;
-            chararray = enc.GetBytes(input);
+            var asciiBytes = enc.GetBytes(input);
 
 
-            for (int i = 0; i < chararray.Length; i++)
+            for (int i = 0; i < asciiBytes.Length; i++)
             {
-                if (chararray[i] > (previousByteChar + 1) || chararray[i] < (previousByteChar - 1))
+                if (asciiBytes[i] > (previousByteChar + 1) || asciiBytes[i] < (previousByteChar - 1))
                 {
-                    char[] charindex = enc.GetChars(new byte[] { chararray[i] });
-                    output = output + charindex[0];
+                    char[] chars = enc.GetChars(new byte[] { asciiBytes[i] });
+                    output = output + chars[0];
                 }
-                previousByteChar = chararray[i];
+                previousByteChar = asciiBytes[i];
             }
             return output;
         }
