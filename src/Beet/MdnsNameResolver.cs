@@ -50,12 +50,12 @@ namespace Beet
         /// </summary>
         public bool IsResponse()
         {
-            return 0x8000 == (Flags & (UInt16)(0x8000));
+            return 0x8000 == (Flags & 0x8000);
         }
 
         public bool IsTruncated()
         {
-            return 0x0200 == (Flags & (UInt16)(0x0200));
+            return 0x0200 == (Flags & 0x0200);
         }
 
         /// <summary>
@@ -63,12 +63,12 @@ namespace Beet
         /// </summary>
         public int GetOpcode()
         {
-            return Flags & (UInt16)(0x7800);
+            return Flags & 0x7800;
         }
 
         public int GetResponseCode()
         {
-            return Flags & (UInt16)(0x000F);
+            return Flags & 0x000F;
         }
 
         /// <summary>
