@@ -42,9 +42,6 @@ namespace Beet {
 // UI widgets that could be used instead
 [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1601")]
 public partial class MainWindow : Window {
-  /// <summary>
-  /// Refresh touches UI elements, so it expects to run on the UI thread.
-  /// </summary>
   private static Logger logger = LogManager.GetLogger("MainWindow");
 
   public const string CHECK_URI = "/app/check.html";
@@ -92,6 +89,9 @@ public partial class MainWindow : Window {
     Refresh();
   }
 
+  /// <summary>
+  /// Refresh touches UI elements, so it expects to run on the UI thread.
+  /// </summary>
   public void Refresh() {
     ITetheringController tethering = App.Tethering;
     
