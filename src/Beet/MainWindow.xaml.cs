@@ -221,8 +221,7 @@ public partial class MainWindow : Window {
   private string GetStaticUri() {
     string language = Translator.Instance.Language;
     string uri = @"html\info_" + language + @".html";
-    string absoluteUri = System.IO.Path.GetFullPath(uri);
-    return absoluteUri;
+    return System.IO.Path.GetFullPath(uri);
   }
   
   // WebBrowser.Source is a dependency property so it can only be set via Dispatcher.Invoke

@@ -109,7 +109,7 @@ namespace Beet.Update
       // validate digital code signature vs. certificate subject, of assemblies and native executables alike:
       bool signatureVerified = true;
       bool isExecutable = false;
-      try { var x = AssemblyName.GetAssemblyName(tempFile); isExecutable = true; }
+      try { AssemblyName.GetAssemblyName(tempFile); isExecutable = true; }
       catch( FileLoadException ) { isExecutable = true; }
       catch( Exception ) // non-.Net file: a native executable or library starts with "MZ"
       {
