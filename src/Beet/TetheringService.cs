@@ -422,7 +422,6 @@ namespace Beet
 				// Workers are not by themselves responsible for a smooth handling of the Windows network
 				// subsystems, too complex and dynamic. This is why they are doing a single task and then return.
 				var fatalSubsystem = subsystems.Find(subSystem => subSystem.FailureIsFatal);
-				var anySubsystem = subsystems.Find(subSystem => subSystem.Failure != SubSystemFailure.None);
 
 				bool fatalError = (fatalSubsystem != null);
 				if (fatalError) {
